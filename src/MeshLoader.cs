@@ -54,15 +54,15 @@ namespace SOLBENIX
 
             o.promise = new Promise<List<Pair<UnityEngine.Mesh, string>>, Error>();
 
-            // Bail on LodLevel.None, return an empty mesh list
-            if (lodLevel == LodLevel.None)
+            // Bail on LodLevel.Hidden, return an empty mesh list
+            if (lodLevel == LodLevel.Hidden)
             {
                 o.promise.Accept(new List<Pair<UnityEngine.Mesh, string>>());
                 return o.promise;
             }
             else
             {
-                // Throws for any level missing from LodLookup, so this has to stay after the None
+                // Throws for any level missing from LodLookup, so this has to stay after the Hidden
                 // check.
                 o.urlWithQuality = AddQualityQueryParameter(o.url, lodLevel);
                 o.httpPromise = ServiceProvider.Get().http.Get(o.urlWithQuality, header);

@@ -112,6 +112,26 @@ namespace SOLBENIX
     public string sauce;
   };
 
+  internal struct FeedInfo
+  {
+  };
+
+  internal struct PhotoInfo
+  {
+  };
+
+  internal struct PhotoPostData
+  {
+    /// <summary>
+    /// The JPEG, in base64.
+    /// </summary>
+    public string imageData;
+  };
+
+  internal struct EmptyInfo
+  {
+  };
+
   public enum MaterialType
   {
     Unlit = 0,

@@ -142,7 +142,7 @@ namespace SOLBENIX.JSON
 		
 		private static Result<object, Error> LoadValue(Type type, JSONVal source, string input)
 		{
-			if (source.type == JSONType.num) {
+			if (source.type == JSONType.intNum) {
 				// Integers arrive as Int64 and are narrowed with unchecked casts, so an
 				// out-of-range value wraps instead of failing; for example, 300 becomes 44 as a
 				// Byte.

@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using SOLBENIX.JSON;
+using Xunit;
+
+namespace SOLBENIX.Tests
+{
+  public class JsonTests
+  {
+    [Fact]
+    public void JsonTextLoadsIntoAnObjectAndSavesBack()
+    {
+      var text = "{\"product_id\": 7, \"product_name\": \"Hat \\\"A\\\"\", \"product_page\": \"//shop.example/p/7\", \"is\": [\"hat\", \"new\"], \"unknown\": {\"x\": 1.5}}";
+      var info = ObjectParser.Load<ProductInfo>(text).Match(v => v, e => { throw new Exception(e.ToString()); });
+      Assert.Equal(7, info.pid);
+      Assert.Equal("Hat \"A\"", info.name);
+      Assert.Equal(new Uri("https://shop.example/p/7"), info.productPage);
+      Assert.Equal(new List<string> { "hat", "new" }, info.types);
+
+      var again = ObjectParser.Load<ProductInfo>(ObjectParser.Save(info)).Match(v => v, e => { throw new Exception(e.ToString()); });
+      Assert.Equal(info.pid, again.pid);
+      Assert.Equal(info.name, again.name);
+      Assert.Equal(info.productPage, again.productPage);
+      Assert.Equal(info.types, again.types);
+    }
+
+    [Fact]
+    public void ParseErrorGivesItsLineAndChar()
+    {
+      var err = JSON.JSON.Parse("{\n  \"a\": tru\n}").Match(v => null, e => e);
+      Assert.Equal("JSON-6", err.code);
+      Assert.Contains("(line 1, char 7)\n  \"a\": tru\n       ^", err.message);
+    }
+
+    [Fact]
+    public void ValuesOfTheWrongKindAreRefused()
+    {
+      Assert.Equal("OP-3", ObjectParser.Load<ProductInfo>("{\"product_id\": 7.5}").Match(v => null, e => e.code));
+      Assert.Equal("OP-7", ObjectParser.Load<ProductInfo>("{\"product_id\": null}").Match(v => null, e => e.code));
+      Assert.Equal("JSON-3", ObjectParser.Load<ProductInfo>("[1]").Match(v => null, e => e.code));
+    }
+  }
+}
