@@ -279,7 +279,7 @@ namespace SOLBENIX
 					mat.SetTexture("_Overlay", desc.textures[matDef.stages[1].texture]);
 					
 					if (matDef.stages[1].animator != null) {
-						textureAnimator.AddAnimator(new TextureAnimator(mat, matDef.stages[1].animator, 1));
+						textureAnimator.AddAnimator(new TextureAnimator(mat, matDef.stages[1].animator, 1, "_Overlay"));
 					}
 				} else {
 					mat.DisableKeyword("_OVERLAY");
@@ -326,7 +326,7 @@ namespace SOLBENIX
 					mat.SetTexture("_Overlay", desc.textures[matDef.stages[1].texture]);
 					
 					if (matDef.stages[1].animator != null) {
-						textureAnimator.AddAnimator(new TextureAnimator(mat, matDef.stages[1].animator, 1));
+						textureAnimator.AddAnimator(new TextureAnimator(mat, matDef.stages[1].animator, 1, "_Overlay"));
 					}
 				} else {
 					mat.DisableKeyword("_OVERLAY");
@@ -356,7 +356,7 @@ namespace SOLBENIX
 				mat.EnableKeyword("_DETAIL_LERP");
 
 				if (matDef.stages[1].animator != null) {
-					textureAnimator.AddAnimator(new TextureAnimator(mat, matDef.stages[1].animator, 1));
+					textureAnimator.AddAnimator(new TextureAnimator(mat, matDef.stages[1].animator, 1, "_DetailAlbedoMap"));
 				}
 			} else {
 				mat.DisableKeyword("_DETAIL_LERP");

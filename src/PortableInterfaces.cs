@@ -16,7 +16,7 @@ namespace SOLBENIX
 
   public struct OutfitInfo
   {
-    [JsonName("look_url")] internal Uri lookUrl;
+    [JsonName("look_url")] public Uri lookUrl;
     [JsonName("outfit_name")] public string name;
     [JsonName("outfit_image")] public Uri image;
     /// <summary>

@@ -21,6 +21,10 @@ class TextureAnimator
   public TextureAnimatorType type;
   public TextureAnimatorStage stage;
   public Material mat;
+  /// <summary>
+  /// The material property that the detail stage's texture was set as.
+  /// </summary>
+  public string detailTextureName;
 
   public float secondsPerStep;
 
@@ -36,9 +40,10 @@ class TextureAnimator
   public int firstRowColumnCount;
   public int otherRowColumnCount;
 
-  public TextureAnimator(Material mat, AnimatorDef def, int stage)
+  public TextureAnimator(Material mat, AnimatorDef def, int stage, string detailTextureName = null)
   {
     this.mat = mat;
+    this.detailTextureName = detailTextureName;
 
     if (def.type == "scrolling") {
       type = TextureAnimatorType.scrolling;
@@ -102,8 +107,8 @@ public class TextureAnimatorComponent : MonoBehaviour {
       return;
   
     foreach (TextureAnimator animator in animators) {
-      // Stage main drives _MainTex and detail drives _DetailTex.
-      string key = (int)animator.stage == 0 ? "_MainTex" : "_DetailTex";
+      // Stage main drives _MainTex and detail drives the texture the detail stage was set as.
+      string key = (int)animator.stage == 0 ? "_MainTex" : animator.detailTextureName;
       
       if (animator.type == TextureAnimatorType.scrolling) {
         // Real time since startup ignores Time.timeScale, and the offset advances in whole steps,
