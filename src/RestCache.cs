@@ -38,7 +38,10 @@ namespace SOLBENIX {
       }, (__) => GetRequest(url).Then<RestEndpoint<InfoT>>((result) => {
         var model = new ModelT();
         return model.Init(result.a, result.b);
-      })).Then((model) => promise.Accept((ModelT)model)).Catch((err) => {
+      })).Then((model) => {
+        modelCache[url] = new WeakReference(model);
+        promise.Accept((ModelT)model);
+      }).Catch((err) => {
         modelCache.Remove(url);
         promise.Reject(err);
       }));
@@ -53,9 +56,10 @@ namespace SOLBENIX {
           var model = new ModelT();
           return (Promise<RestEndpoint<InfoT>, Error>)model.Init(result.a, result.b);
         }
-      ).Then((model) =>
-        promise.Accept((ModelT)model)
-      ).Catch((Error err) =>
+      ).Then((model) => {
+        modelCache[model.id] = new WeakReference(model);
+        promise.Accept((ModelT)model);
+      }).Catch((Error err) =>
         promise.Reject(err)
       );
       return promise;
