@@ -20,8 +20,6 @@ namespace SOLBENIX
     public Promise<string, Error> Show(Texture2D photo)
     {
       image.texture = photo;
-      gameObject.SetActive(true);
-      message.Select();
       messagePromise = new Promise<string, Error>();
       return messagePromise;
     }

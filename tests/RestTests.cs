@@ -10,7 +10,7 @@ namespace SOLBENIX.Tests
   {
     static readonly Uri Login = new Uri(RestData.Host + "/login");
 
-    static void PutWorld()
+    internal static void PutWorld()
     {
       var ava = RestData.User("ava", "friends=/friends/1", "outfits=/user-outfits/1", "avatar=/looks/1", "profile_outfit=/looks/2",
         "personal_feed=/feeds/1", "subscribed_feed=/feeds/2", "recommended_feed=/feeds/3");
@@ -44,7 +44,7 @@ namespace SOLBENIX.Tests
       }
     }
 
-    static UserModel LogIn()
+    internal static UserModel LogIn()
     {
       TestHost.Reset();
       PutWorld();
