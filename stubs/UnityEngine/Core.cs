@@ -52,8 +52,6 @@ namespace UnityEngine
     }
 
     public static void DontDestroyOnLoad(Object obj) { }
-
-    public override string ToString() { return name + " (" + GetType().Name + ")"; }
   }
 
   public class GameObject : Object
@@ -87,17 +85,6 @@ namespace UnityEngine
 
     public T GetComponent<T>() { return components.OfType<T>().FirstOrDefault(); }
     public T[] GetComponents<T>() { return components.OfType<T>().ToArray(); }
-    public T GetComponentInChildren<T>() where T : Component
-    {
-      var own = GetComponent<T>();
-      if (own != null) return own;
-      foreach (var child in transform.children)
-      {
-        var found = child.gameObject.GetComponentInChildren<T>();
-        if (found != null) return found;
-      }
-      return null;
-    }
 
     /// <summary>Calls the named method, public or not, on every behaviour of this object.</summary>
     public void SendMessage(string methodName, object value)
@@ -200,7 +187,6 @@ namespace UnityEngine
     }
 
     public Vector3 position { get { return localToWorldMatrix.MultiplyPoint(Vector3.zero); } }
-    public Quaternion rotation { get { return _parent == null ? localRotation : _parent.rotation * localRotation; } }
     public Vector3 lossyScale { get { return _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale); } }
   }
 

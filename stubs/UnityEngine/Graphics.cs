@@ -25,12 +25,10 @@ namespace UnityEngine
     public BoneWeight[] boneWeights = new BoneWeight[0];
     public Matrix4x4[] bindposes = new Matrix4x4[0];
     public Bounds bounds;
-    public bool isReadable = true;
-    public MeshTopology topology;
 
     public int vertexCount { get { return vertices.Length; } }
     public void Clear() { vertices = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors32 = new Color32[0]; boneWeights = new BoneWeight[0]; indices = new int[0]; }
-    public void SetIndices(int[] indices, MeshTopology topology, int submesh) { this.indices = indices; this.topology = topology; }
+    public void SetIndices(int[] indices, MeshTopology topology, int submesh) { this.indices = indices; }
     public int[] GetIndices(int submesh) { return indices; }
 
     public void RecalculateBounds()
@@ -41,8 +39,8 @@ namespace UnityEngine
       bounds = b;
     }
 
-    /// <summary>There is no GPU here: the data stays, only marked unreadable as asked.</summary>
-    public void UploadMeshData(bool markNoLongerReadable) { isReadable = !markNoLongerReadable; }
+    /// <summary>There is no GPU here: the data stays where it is.</summary>
+    public void UploadMeshData(bool markNoLongerReadable) { }
   }
 
   public class Texture : Object
@@ -151,7 +149,6 @@ namespace UnityEngine
 
     public void EnableKeyword(string keyword) { shaderKeywords.Add(keyword); }
     public void DisableKeyword(string keyword) { shaderKeywords.Remove(keyword); }
-    public bool IsKeywordEnabled(string keyword) { return shaderKeywords.Contains(keyword); }
     public void SetFloat(string name, float value) { floats[name] = value; }
     public void SetInt(string name, int value) { ints[name] = value; }
     public void SetColor(string name, Color value) { colors[name] = value; }
@@ -210,8 +207,6 @@ namespace UnityEngine
   public class Avatar : Object
   {
     public bool isHuman { get; internal set; }
-    public bool isValid { get { return true; } }
-    public HumanDescription humanDescription { get; internal set; }
   }
 
   public class Animator : Behaviour
@@ -254,7 +249,7 @@ namespace UnityEngine
       var names = new HashSet<string>(description.skeleton.Select(b => b.name));
       var mapped = new HashSet<string>(description.human.Where(h => names.Contains(h.boneName)).Select(h => h.humanName));
       bool human = Enumerable.Range(0, HumanTrait.BoneCount).All(i => !HumanTrait.RequiredBone(i) || mapped.Contains(HumanTrait.BoneName[i]));
-      return new Avatar { name = go.name, isHuman = human, humanDescription = description };
+      return new Avatar { name = go.name, isHuman = human };
     }
 
     public static Avatar BuildGenericAvatar(GameObject go, string rootMotionTransformName)

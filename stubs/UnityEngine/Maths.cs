@@ -72,7 +72,6 @@ namespace UnityEngine
   {
     internal Num.Matrix4x4 n;
     Matrix4x4(Num.Matrix4x4 n) { this.n = n; }
-    public static Matrix4x4 identity { get { return new Matrix4x4(Num.Matrix4x4.Identity); } }
     public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s)
     {
       return new Matrix4x4(Num.Matrix4x4.CreateScale(s.N) * Num.Matrix4x4.CreateFromQuaternion(Num.Quaternion.Normalize(r.N)) * Num.Matrix4x4.CreateTranslation(t.N));
@@ -110,7 +109,6 @@ namespace UnityEngine
     {
       return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
     }
-    public override string ToString() { return "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")"; }
   }
 
   public struct Color32
@@ -124,7 +122,6 @@ namespace UnityEngine
   {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get { return extents * 2f; } }
     public Vector3 min { get { return center - extents; } }
     public Vector3 max { get { return center + extents; } }
     public void Encapsulate(Vector3 p) { var lo = Vector3.Min(min, p); var hi = Vector3.Max(max, p); center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f; }
