@@ -87,7 +87,7 @@ namespace SOLBENIX
       {
         status = answer.status;
         error = string.IsNullOrEmpty(answer.error) ? null : answer.error;
-        url = answer.url != null && answer.url.IsAbsoluteUri ? answer.url : requestUrl;
+        url = answer.url ?? requestUrl;
         headers = (answer.headers ?? new Dictionary<string, List<string>>()).ToDictionary(pair => pair.Key.ToLower(), pair => pair.Value);
         bodyBytes = answer.body == null ? new byte[0] : Convert.FromBase64String(answer.body);
       }

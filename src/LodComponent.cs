@@ -24,7 +24,7 @@ namespace SOLBENIX
     {
       var camera = Camera.main;
       // With no camera there is nothing to measure against, so the renderers stay as they are.
-      if (camera == null || lodSettings == null) {
+      if (camera == null) {
         return;
       }
 

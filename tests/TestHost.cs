@@ -25,6 +25,7 @@ namespace SOLBENIX.Tests
       probe.Stop();
       data = Path.Combine(Path.GetTempPath(), "solbenix-tests-" + Guid.NewGuid());
       Directory.CreateDirectory(data);
+      AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(data, true);
       server = new StandInServer(port, data);
       server.Start();
       Environment.SetEnvironmentVariable("UNITY_STANDIN_SERVER", "http://127.0.0.1:" + port);

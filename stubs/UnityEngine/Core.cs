@@ -312,9 +312,8 @@ namespace UnityEngine
     /// <summary>Holds a key down, or lets it go: GetKeyUp is true for the next frame.</summary>
     public static void SetKey(KeyCode key, bool down)
     {
-      if (down) held.Add(key); else if (held.Remove(key)) Input.released.Add(key);
+      if (down) Input.held.Add(key); else if (Input.held.Remove(key)) Input.released.Add(key);
     }
-    static HashSet<KeyCode> held { get { return Input.held; } }
 
     public static void AdvanceTime(float seconds) { Time.offset += seconds; }
 
