@@ -62,9 +62,10 @@ namespace SOLBENIX
       }
 
       var bounds = renderers[0].bounds;
-      foreach (var meshRenderer in renderers) {
-        bounds.Encapsulate(meshRenderer.bounds.min);
-        bounds.Encapsulate(meshRenderer.bounds.max);
+      foreach (var meshRenderer in renderers.Skip(1)) {
+        var rendererBounds = meshRenderer.bounds;
+        bounds.Encapsulate(rendererBounds.min);
+        bounds.Encapsulate(rendererBounds.max);
       }
 
       var radius = bounds.extents.magnitude;

@@ -174,7 +174,6 @@ namespace UnityEngine
     }
 
     public int childCount { get { return children.Count; } }
-    public Transform GetChild(int i) { return children[i]; }
     public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
 
     public Matrix4x4 localToWorldMatrix

@@ -34,7 +34,6 @@ namespace UnityEngine
     public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
     public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
     public static Vector3 operator *(float d, Vector3 a) { return a * d; }
-    public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
     public static implicit operator Vector3(Vector4 v) { return new Vector3(v.x, v.y, v.z); }
     public static implicit operator Vector4(Vector3 v) { return new Vector4(v.x, v.y, v.z, 0); }
     internal Num.Vector3 N { get { return new Num.Vector3(x, y, z); } }
@@ -62,7 +61,6 @@ namespace UnityEngine
       return From(Num.Quaternion.CreateFromYawPitchRoll(y * rad, x * rad, z * rad));
     }
     public static Quaternion operator *(Quaternion a, Quaternion b) { return From(a.N * b.N); }
-    public static Vector3 operator *(Quaternion q, Vector3 v) { return Vector3.From(Num.Vector3.Transform(v.N, q.N)); }
     internal Num.Quaternion N { get { return new Num.Quaternion(x, y, z, w); } }
     internal static Quaternion From(Num.Quaternion q) { return new Quaternion(q.X, q.Y, q.Z, q.W); }
   }
