@@ -104,7 +104,8 @@ namespace SOLBENIX
                                     scaler => o.promise.Accept(JsonMeshParser.ParseMeshGroup(def, scaler)),
                                     err => o.promise.Reject(new Error("Mesh can not be parsed because skeleton failed to load", "MESHLOAD-3"))
                                 );
-                            });
+                            })
+                            .Catch(err => o.promise.Reject(err));
                         }
                         else if (contentTypes[0] == FormatBinary)
                         {
@@ -117,7 +118,8 @@ namespace SOLBENIX
                                         err => o.promise.Reject(err)),
                                     err => o.promise.Reject(new Error("Mesh can not be parsed because skeleton failed to load", "MESHLOAD-4"))
                                 )
-                            );
+                            )
+                            .Catch(err => o.promise.Reject(err));
                         }
                         else
                         {

@@ -55,7 +55,7 @@ class TextureAnimator
         scrollRate = new Vector2(def.scrollRate[0], def.scrollRate[1]);
       else
         scrollRate = Vector2.zero;
-      secondsPerStep = def.stepsPerSecond;
+      secondsPerStep = 1 / def.stepsPerSecond;
     }
     else if (def.type == "cell") {
       type = TextureAnimatorType.cell;
@@ -124,7 +124,7 @@ public class TextureAnimatorComponent : MonoBehaviour {
         // Example: first row 2, others 4, cell 7 gives row 2, column 1.
         int row = cellIndex >= animator.firstRowColumnCount ? (1 + (cellIndex - animator.firstRowColumnCount) / animator.otherRowColumnCount) : 0;
         int col = cellIndex >= animator.firstRowColumnCount ? (cellIndex - animator.firstRowColumnCount) % animator.otherRowColumnCount : cellIndex;
-        Vector2 offset = animator.firstCellOffset + Vector2.Scale(new Vector2(row, col), animator.cellSize);
+        Vector2 offset = animator.firstCellOffset + Vector2.Scale(new Vector2(col, row), animator.cellSize);
         animator.mat.SetTextureOffset (key, offset);
         // The scale is one cell, so only that cell's area of the texture is shown.
         animator.mat.SetTextureScale (key, animator.cellSize);

@@ -72,8 +72,8 @@ namespace SOLBENIX.Tests
     /// two-staged (a cell stage, then a scrolling one), c premultiplied.</summary>
     static Uri PutMaterials()
     {
-      var cell = new AnimatorDef { type = "cell", cellCount = 4, cellSize = new[] { 0.5f, 0.5f }, firstRowColumnCount = 2, otherRowColumnCount = 2, secondsPerCell = 1000 };
-      var scrolling = new AnimatorDef { type = "scrolling", scrollRate = new[] { 0.25f, 0 }, initialOffset = new[] { 0f, 0.5f }, stepsPerSecond = 1000 };
+      var cell = new AnimatorDef { type = "cell", cellCount = 4, cellSize = new[] { 0.25f, 0.5f }, firstRowColumnCount = 2, otherRowColumnCount = 2, secondsPerCell = 1000 };
+      var scrolling = new AnimatorDef { type = "scrolling", scrollRate = new[] { 0.25f, 0 }, initialOffset = new[] { 0f, 0.5f }, stepsPerSecond = 0.003f };
       var positions = new[] { Vector3.zero, Vector3.one, new Vector3(1, 0, 0) };
       AssetData.PutProduct("materials");
       TestHost.Put(AssetData.Host + "/t/three.marm", Marm.MeshGroup(Marm.Mesh(positions, new ushort[] { 0, 1, 2 }, "a"), Marm.Mesh(positions, new ushort[] { 0, 1, 2 }, "b"), Marm.Mesh(positions, new ushort[] { 0, 1, 2 }, "c")));
@@ -145,14 +145,14 @@ namespace SOLBENIX.Tests
         StandInHost.AdvanceTime(1000);
       }
 
-      Assert.Equal(new Vector2(0.5f, 0.5f), lit.textureScales["_MainTex"]);
-      // Four cells, two to a row: (row, column) 0,0 0,1 1,0 1,1, then round again.
+      Assert.Equal(new Vector2(0.25f, 0.5f), lit.textureScales["_MainTex"]);
+      // Four cells, two to a row: (column, row) along (x, y) 0,0 1,0 0,1 1,1, then round again.
       var start = cells.IndexOf(Vector2.zero);
-      var order = new[] { new Vector2(0, 0), new Vector2(0, 0.5f), new Vector2(0.5f, 0), new Vector2(0.5f, 0.5f) };
+      var order = new[] { new Vector2(0, 0), new Vector2(0.25f, 0), new Vector2(0, 0.5f), new Vector2(0.25f, 0.5f) };
       for (int i = 0; i < 5; i++) Assert.Equal(order[(i - start + 8) % 4], cells[i]);
       for (int i = 1; i < 5; i++)
       {
-        Assert.Equal(scrolled[i - 1].x + 0.25f, scrolled[i].x, 3);
+        Assert.Equal(scrolled[i - 1].x + 0.75f, scrolled[i].x, 3);
         Assert.Equal(0.5f, scrolled[i].y);
       }
     }
@@ -184,6 +184,8 @@ namespace SOLBENIX.Tests
       Assert.Contains("JL-1", skeleton.message);
       Assert.Contains("MESHOAD-0", fail(p => p.objects[1].meshGroups[0].url = "/t/missing.marm").message);
       Assert.Contains("TEXTURELOAD-1", fail(p => p.objects[1].materials["skin"].stages[0].texture = "/t/missing.jpg").message);
+      TestHost.Put(AssetData.Host + "/t/corrupt.marm", new byte[] { 1, 2, 3, 4, 5 });
+      Assert.Contains("ML-5", fail(p => p.objects[1].meshGroups[0].url = "/t/corrupt.marm").message);
 
       // A child on a bone that the root lacks is left out.
       var asset = TestHost.Await(AssetLoader.Load(AssetData.PutProduct("tail", p => p.objects[0].parentBone = "Tail"), null, MaterialType.Lit, AssetData.MaximumOnly));
