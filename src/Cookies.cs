@@ -112,9 +112,9 @@ namespace SOLBENIX
             cookie.Domain = strHost;
             foreach (string key_value in singleCookieString.Split(';'))
             {
-              string[] key_val_array = key_value.Split('=');
-              // Pairs without exactly one '=' are skipped, including flags like HttpOnly and
-              // values that themselves contain '='.
+              string[] key_val_array = key_value.Split('=', 2);
+              // Pairs without an '=' are skipped, such as flags like HttpOnly; a value may itself
+              // contain '='.
               if (key_val_array.Length == 2)
               {
                 HandleCookieValue handler;

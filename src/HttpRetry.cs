@@ -33,9 +33,8 @@ namespace SOLBENIX
             } else {
               Debug.Log("Loading " + url + " failed with status code " + response.status + "\nRetrying...");
             }
-            // The retry drops the caller's headers, and its result is returned as-is even if it
-            // fails again.
-            http.Get(url, options)
+            // The retry's result is returned as-is even if it fails again.
+            http.Get(url, headers, options)
                 .Then(response2 => promise.Accept(response2),
                       error => promise.Reject(error));
           }

@@ -34,7 +34,7 @@ namespace SOLBENIX
                         def => promise.Accept(def),
                         err => promise.Reject(new Error("JSON URL " + url + " failed to parse: " + err, "JL-4")));
 
-                });
+                }, err => promise.Reject(err));
             return promise;
         }
     }

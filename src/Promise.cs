@@ -526,9 +526,10 @@ namespace SOLBENIX
             // Counting toward promises.Count works because each source promise settles at most
             // once, so no index is counted twice.
             int acceptCount = 0;
-            // An empty input list never reaches the accept check, so the returned promise stays
-            // pending forever.
             Promise<List<AcceptT>, RejectT> newPromise = new Promise<List<AcceptT>, RejectT>();
+            // An empty input list has nothing to wait for, so it accepts at once.
+            if (promises.Count == 0)
+                newPromise.Accept(acceptList);
             for (int i = 0; i < promises.Count; i++)
             {
                 // The loop variable is copied so that each closure keeps its own index and does

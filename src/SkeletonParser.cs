@@ -196,8 +196,7 @@ namespace SOLBENIX
                 _boneMap["rtHand"] = "RightHand";
                 _boneMap["lfToes"] = "LeftToes";
                 _boneMap["rtToes"] = "RightToes";
-                // This key carries a "d" suffix, unlike rtThumb01.
-                _boneMap["lfThumb01d"] = "Left Thumb Proximal";
+                _boneMap["lfThumb01"] = "Left Thumb Proximal";
                 _boneMap["lfThumb02"] = "Left Thumb Intermediate";
                 _boneMap["lfThumb03"] = "Left Thumb Distal";
                 _boneMap["lfFingerIndex01"] = "Left Index Proximal";

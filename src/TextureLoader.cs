@@ -25,7 +25,6 @@ namespace SOLBENIX
                 promise = new Promise<Texture2D, Error>(),
             };
 
-            // Only a resolved http promise is handled; a rejected one never settles o.promise.
             httpPromise.Then(response =>
             {
                 if (response.error != null) {
@@ -46,7 +45,7 @@ namespace SOLBENIX
                 }
 
                 o.promise.Accept(tex);
-            });
+            }, err => o.promise.Reject(err));
 
             return o.promise;
         }

@@ -42,14 +42,14 @@ namespace SOLBENIX.Tests
     public void CookiesAreSentBackToTheirHost()
     {
       TestHost.Reset(RuntimePlatform.WindowsPlayer);
-      TestHost.Put(Host + "/session", "{}", "200 OK\nSet-Cookie: session=abc; path=/\nSet-Cookie: theme=dark; path=/");
+      TestHost.Put(Host + "/session", "{}", "200 OK\nSet-Cookie: session=abc; path=/\nSet-Cookie: theme=dark; path=/\nSet-Cookie: token=YWJj==; path=/");
       TestHost.Put(Host + "/next.json", "{}");
       var http = ServiceProvider.Get().http;
 
       TestHost.Await(http.Get(new Uri(Host + "/session")));
       TestHost.Await(http.Get(new Uri(Host + "/next.json")));
 
-      Assert.Equal("session=abc; theme=dark", TestHost.Server.requests.Last().cookie);
+      Assert.Equal("session=abc; theme=dark; token=YWJj==", TestHost.Server.requests.Last().cookie);
     }
 
     [Fact]
@@ -65,13 +65,14 @@ namespace SOLBENIX.Tests
       };
       var http = ServiceProvider.Get().http;
 
-      var busy = TestHost.Await(http.Get(new Uri(Host + "/busy.json")));
+      var busy = TestHost.Await(http.Get(new Uri(Host + "/busy.json"), new Dictionary<string, string> { { "accept", "application/json" } }));
       var dropped = TestHost.Await(http.Get(new Uri(Host + "/dropped.json")));
 
       Assert.Equal(200u, busy.status);
       Assert.Equal(200u, dropped.status);
       Assert.Equal("{\"dropped\": false}", dropped.bodyText);
       Assert.Equal(4, Log().Length);
+      Assert.Equal("application/json", TestHost.Server.requests[1].accept);
     }
 
     [Fact]

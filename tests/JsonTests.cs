@@ -10,10 +10,10 @@ namespace SOLBENIX.Tests
     [Fact]
     public void JsonTextLoadsIntoAnObjectAndSavesBack()
     {
-      var text = "{\"product_id\": 7, \"product_name\": \"Hat \\\"A\\\"\", \"product_page\": \"//shop.example/p/7\", \"is\": [\"hat\", \"new\"], \"unknown\": {\"x\": 1.5}}";
+      var text = "{\"product_id\": 7, \"product_name\": \"Hat \\\"A\\\" caf\\u00e9\", \"product_page\": \"//shop.example/p/7\", \"is\": [\"hat\", \"new\"], \"unknown\": {\"x\": 1.5}}";
       var info = ObjectParser.Load<ProductInfo>(text).Match(v => v, e => { throw new Exception(e.ToString()); });
       Assert.Equal(7, info.pid);
-      Assert.Equal("Hat \"A\"", info.name);
+      Assert.Equal("Hat \"A\" café", info.name);
       Assert.Equal(new Uri("https://shop.example/p/7"), info.productPage);
       Assert.Equal(new List<string> { "hat", "new" }, info.types);
 
@@ -30,6 +30,7 @@ namespace SOLBENIX.Tests
       var err = JSON.JSON.Parse("{\n  \"a\": tru\n}").Match(v => null, e => e);
       Assert.Equal("JSON-6", err.code);
       Assert.Contains("(line 1, char 7)\n  \"a\": tru\n       ^", err.message);
+      Assert.Equal("JSON-26", JSON.JSON.Parse("{\"n\": 1e5-2}").Match(v => null, e => e.code));
     }
 
     [Fact]

@@ -38,6 +38,9 @@ namespace SOLBENIX.Tests
       a.Reject(new Error("a failed", "T-3"));
       b.Accept(1);
       Assert.Equal("T-2", error.code);
+      List<int> none = null;
+      Promise<int, Error>.All(new List<Promise<int, Error>>()).Then(v => { none = v; });
+      Assert.Empty(none);
       var accepted = false;
       b.Then(v => { accepted = true; }, e => { });
       Assert.False(accepted);

@@ -36,6 +36,11 @@ namespace SOLBENIX.Tests
       Assert.Contains("\"Accept\":\"application\\/json\"", (string)calls[1][2]);
       Answer(calls[1], "{\"id\": \"" + RestData.Host + "/users/1\", \"denormalized\": {\"" + RestData.Host + "/users/1\": " + RestData.User("ava") + "}}");
       Assert.Equal(new Uri("https://game.example/thumbs/ava.png"), TestHost.Await(user).info.thumbnailUrl);
+
+      var broken = ServiceProvider.Get().jsonLoader.Load<ProductDef>(new Uri(AssetData.Host + "/t/broken.json"));
+      var message = new Dictionary<string, object> { { "id", calls[2][5] }, { "data", "not json" } };
+      GameObject.Find("SOLBENIX ServiceProvider").SendMessage("Callback", ObjectParser.Save(message));
+      Assert.Equal("HWGL-1", TestHost.Fail(broken).code);
     }
   }
 }

@@ -571,6 +571,14 @@ namespace SOLBENIX.JSON
                         case 'f':
                             subString.Append('\f');
                             break;
+                        case 'u':
+                            // \uXXXX names one UTF-16 unit by its four hex digits.
+                            ushort unit;
+                            if (state.offset + 4 >= state.input.Length || !ushort.TryParse(state.input.Substring(state.offset + 1, 4), System.Globalization.NumberStyles.AllowHexSpecifier, null, out unit))
+                                return Result<JSONVal, Error>.Err(new JSONError(state.Error(JSONError.StringHasIllegalUnicodeEscape), "JSON-28"));
+                            subString.Append((char)unit);
+                            state.Next(); state.Next(); state.Next(); state.Next();
+                            break;
                     }
                     backSlash = false;
                 }
@@ -616,7 +624,7 @@ namespace SOLBENIX.JSON
                 }
                 else if (state.IsChar('.'))
                 {
-                    if (parsedNum.Length == 0 || parsedNum.Equals(equal))
+                    if (parsedNum.Length == 0 || parsedNum.Equals(minus))
                         return Result<JSONVal, Error>.Err(new JSONError(state.Error(JSONError.NumberBeginsWithNonDigit), "JSON-21"));
                     else if (hasExponent)
                         return Result<JSONVal, Error>.Err(new JSONError(state.Error(JSONError.NumberHasDecimalPointInExp), "JSON-22"));
@@ -641,14 +649,14 @@ namespace SOLBENIX.JSON
                 }
                 else if (state.IsChar('-'))
                 {
-                    if (!hasExponent || (state.IsAfterChar('e') && state.IsAfterChar('E')))
+                    if (!hasExponent || (!state.IsAfterChar('e') && !state.IsAfterChar('E')))
                         return Result<JSONVal, Error>.Err(new JSONError(state.Error(JSONError.NumberHasIllegalMinus), "JSON-26"));
 
                     parsedNum.Append(state.c);
                 }
                 else if (state.IsChar('+'))
                 {
-                    if (!hasExponent || (state.IsAfterChar('e') && state.IsAfterChar('E')))
+                    if (!hasExponent || (!state.IsAfterChar('e') && !state.IsAfterChar('E')))
                         return Result<JSONVal, Error>.Err(new JSONError(state.Error(JSONError.NumberHasIllegalPlus), "JSON-27"));
 
                     parsedNum.Append(state.c);

@@ -19,7 +19,7 @@ namespace StandIn
   {
     public class Request
     {
-      public string method, url, cookie, sauce;
+      public string method, url, cookie, sauce, accept;
       public byte[] body;
     }
 
@@ -71,10 +71,11 @@ namespace StandIn
           string length;
           var body = new byte[headers.TryGetValue("content-length", out length) ? int.Parse(length) : 0];
           for (int read = 0; read < body.Length;) read += await stream.ReadAsync(body, read, body.Length - read);
-          string cookie, sauce;
+          string cookie, sauce, accept;
           headers.TryGetValue("cookie", out cookie);
+          headers.TryGetValue("accept", out accept);
           headers.TryGetValue("x-solbenix-sauce", out sauce);
-          var record = new Request { method = lines[0].Split(' ')[0], url = lines[0].Split(' ')[1], cookie = cookie, sauce = sauce, body = body };
+          var record = new Request { method = lines[0].Split(' ')[0], url = lines[0].Split(' ')[1], cookie = cookie, sauce = sauce, accept = accept, body = body };
           Console.WriteLine(record.method + " " + record.url + " cookie=" + cookie + " sauce=" + sauce);
           lock (requests) { requests.Add(record); maxInFlight = Math.Max(maxInFlight, ++inFlight); }
           try
