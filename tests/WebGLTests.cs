@@ -8,13 +8,19 @@ namespace SOLBENIX.Tests
 {
   public class WebGLTests
   {
-    /// <summary>The page's answer to the call with this id, through SendMessage.</summary>
+    /// <summary>The page's answer to the call, as an HTTP 200 with this body.</summary>
     static void Answer(object[] call, string body)
     {
       var answer = new Dictionary<string, object> {
         { "status", 200 }, { "url", call[1] }, { "body", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(body)) },
         { "headers", new Dictionary<string, List<string>> { { "Content-Type", new List<string> { "application/json" } } } } };
-      var message = new Dictionary<string, object> { { "id", call[5] }, { "data", ObjectParser.Save(answer) } };
+      Send(call, ObjectParser.Save(answer));
+    }
+
+    /// <summary>The page's raw callback data for the call with this id, through SendMessage.</summary>
+    static void Send(object[] call, string data)
+    {
+      var message = new Dictionary<string, object> { { "id", call[5] }, { "data", data } };
       GameObject.Find("SOLBENIX ServiceProvider").SendMessage("Callback", ObjectParser.Save(message));
     }
 
@@ -38,8 +44,7 @@ namespace SOLBENIX.Tests
       Assert.Equal(new Uri("https://game.example/thumbs/ava.png"), TestHost.Await(user).info.thumbnailUrl);
 
       var broken = ServiceProvider.Get().jsonLoader.Load<ProductDef>(new Uri(AssetData.Host + "/t/broken.json"));
-      var message = new Dictionary<string, object> { { "id", calls[2][5] }, { "data", "not json" } };
-      GameObject.Find("SOLBENIX ServiceProvider").SendMessage("Callback", ObjectParser.Save(message));
+      Send(calls[2], "not json");
       Assert.Equal("HWGL-1", TestHost.Fail(broken).code);
     }
   }

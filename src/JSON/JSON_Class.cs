@@ -216,7 +216,6 @@ namespace SOLBENIX.JSON
     public class JSON
     {
 
-        static string equal = "=";
         static string minus = "-";
 
         public static string Parse(System.Collections.Generic.Dictionary<string, JSONVal> input)
