@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using SOLBENIX.JSON;
 using Xunit;
 
@@ -22,6 +24,37 @@ namespace SOLBENIX.Tests
       Assert.Equal(info.name, again.name);
       Assert.Equal(info.productPage, again.productPage);
       Assert.Equal(info.types, again.types);
+    }
+
+    public class Kinds
+    {
+      public string _id;
+      public DateTime? when;
+      public char letter;
+      public double ratio;
+      public ArrayList items;
+    }
+
+    [Fact]
+    public void EachKindOfFieldSavesAndLoadsBackUnderACommaDecimalCulture()
+    {
+      var culture = CultureInfo.CurrentCulture;
+      CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+      try
+      {
+        var when = new DateTime(2026, 12, 14, 3, 0, 0, DateTimeKind.Utc);
+        var text = ObjectParser.Save(new Kinds { _id = "k1", when = when, letter = 'x', ratio = 1.5, items = new ArrayList { null, null } });
+        var kinds = ObjectParser.Load<Kinds>(text).Match(v => v, e => { throw new Exception(e.ToString()); });
+        Assert.Equal("k1", kinds._id);
+        Assert.Equal(when, kinds.when);
+        Assert.Equal('x', kinds.letter);
+        Assert.Equal(1.5, kinds.ratio);
+        Assert.Equal(2, kinds.items.Count);
+      }
+      finally
+      {
+        CultureInfo.CurrentCulture = culture;
+      }
     }
 
     [Fact]

@@ -32,6 +32,7 @@ namespace SOLBENIX.JSON
         public static string NumberHasTwoExponents = "Number has two exponents.";
         public static string NumberHasIllegalPlus = "Number can only have a plus at the start of the exponent.";
         public static string NumberHasIllegalMinus = "Number can only have a minus at the start of the number or the start of the exponent.";
+        public static string NumberIsMalformed = "Number has no digits where one is needed, or is out of range.";
         public static string StringHasIllegalUnicodeEscape = "String has a \\u escape without four hex digits.";
     }
 }

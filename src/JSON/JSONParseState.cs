@@ -65,7 +65,7 @@ namespace SOLBENIX.JSON
             if (IsChar('\r') || (IsChar('\n') && !IsAfterChar('\r'))) {
                 lineNum++;
                 charNum = 0;
-            } else {
+            } else if (!IsChar('\n')) {
                 charNum++;
             }
             offset++;

@@ -90,17 +90,17 @@ namespace SOLBENIX.JSON
         }
 
         /// <summary>
-        /// Writes the value back out as text. Keys are written as stored, and only string contents
-        /// go through CleanForJSON.
+        /// Writes the value back out as text. Keys and string contents go through CleanForJSON, and
+        /// numbers are written in the invariant culture.
         /// </summary>
         public string Parse(int depth)
         {
             switch (type)
             {
                 case JSONType.intNum:
-                    return "" + (long)val;
+                    return ((long)val).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 case JSONType.floatNum:
-                    return "" + (double)val;
+                    return ((double)val).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 case JSONType.boolean:
                     return (bool)val ? "true" : "false";
                 case JSONType.str:
@@ -132,7 +132,7 @@ namespace SOLBENIX.JSON
                         // is present.
                         if (osb.Length > 1)
                             osb.Append(',');
-                        osb.Append("\"" + jV.Key + "\":" + jV.Value.Parse(depth + 1));
+                        osb.Append("\"" + CleanForJSON(jV.Key) + "\":" + jV.Value.Parse(depth + 1));
                     }
                     return osb.Append("}").ToString();
                 default:
@@ -486,8 +486,8 @@ namespace SOLBENIX.JSON
         }
 
         /// <summary>
-        /// Called just after the opening bracket. Each pass reads one optional comma and then one
-        /// element.
+        /// Called just after the opening bracket. Each pass reads a comma, except before the first
+        /// element, and then one element.
         /// </summary>
         static Result<JSONVal, Error> ParseArray(ref JSONParseState state)
         {
@@ -506,7 +506,7 @@ namespace SOLBENIX.JSON
                 {
                     return Result<JSONVal, Error>.Err(new JSONError(state.Error(JSONError.IllegalCharacterInArray), "JSON-18"));
                 }
-                else if (state.c == ',')
+                else if (arr.Count > 0 && state.c == ',')
                 {
                     state.Next();
                     ParseEatWhitespace(ref state);
@@ -670,15 +670,17 @@ namespace SOLBENIX.JSON
             if (hasDecimalPoint)
             {
                 double f = 0;
-                // The return value of TryParse is ignored, so text that fails to parse yields 0.
-                double.TryParse(parsedNum.ToString(), out f);
+                // Read in the invariant culture, so the decimal point is always a dot.
+                if (!double.TryParse(parsedNum.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f))
+                    return Result<JSONVal, Error>.Err(new JSONError(state.Error(JSONError.NumberIsMalformed), "JSON-29"));
                 return Result<JSONVal, Error>.Ok(new JSONVal(f));
             }
             else
             {
                 long i = 0;
-                // A value outside the long range also fails here and yields 0.
-                long.TryParse(parsedNum.ToString(), out i);
+                // A value outside the long range also fails here.
+                if (!long.TryParse(parsedNum.ToString(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out i))
+                    return Result<JSONVal, Error>.Err(new JSONError(state.Error(JSONError.NumberIsMalformed), "JSON-29"));
                 return Result<JSONVal, Error>.Ok(new JSONVal(i));
             }
         }

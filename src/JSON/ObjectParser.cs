@@ -90,6 +90,7 @@ namespace SOLBENIX.JSON
 			// UInt64 values above Int64.MaxValue wrap to negative numbers here; LoadValue casts
 			// them back through Int64, so the round trip keeps the same bits.
 			if (type == typeof(UInt64)) return new JSONVal((Int64)(UInt64)obj); // .NET UINT64
+			if (type == typeof(char)) return new JSONVal((Int64)(char)obj); // .NET CHAR, loaded back from its code
 			if (type == typeof(float)) return new JSONVal((float)obj); // .NET FLOAT
 			if (type == typeof(double)) return new JSONVal((double)obj); // .NET DOUBLE
 			if (type == typeof(bool)) return new JSONVal((bool)obj); // .NET BOOL
@@ -185,7 +186,7 @@ namespace SOLBENIX.JSON
 					return Result<object, Error>.Ok(new System.Uri(System.Uri.EscapeUriString(str), System.UriKind.RelativeOrAbsolute));
 				}
 				// AdjustToUniversal converts a string that carries an offset into UTC.
-				if (type == typeof(DateTime)) return Result<object, Error>.Ok(DateTime.Parse((string)source.val, null, System.Globalization.DateTimeStyles.AdjustToUniversal));
+				if (type == typeof(DateTime) || type == typeof(DateTime?)) return Result<object, Error>.Ok(DateTime.Parse((string)source.val, null, System.Globalization.DateTimeStyles.AdjustToUniversal));
 				return Result<object, Error>.Err(new ObjectParserError(JSON.ParseError(ObjectParserError.NotStringType, input, source.lineNum, source.charNum, source.offset), "OP-5"));
 			}
 			if (source.type == JSONType.array) {
@@ -193,7 +194,7 @@ namespace SOLBENIX.JSON
 				// The generic IList check must come before plain IList, because List<T> implements
 				// both and the element type is known only from the generic form.
 				if (type.GetInterface("IList`1") != null) return LoadGenericList(type, (List<JSONVal>)source.val, input);
-				if (type.GetInterface("IList") != null) return Result<object,Error>.Ok(LoadList(type, (List<JSONVal>)source.val, input));
+				if (type.GetInterface("IList") != null) return LoadList(type, (List<JSONVal>)source.val, input);
 				return Result<object, Error>.Err(new ObjectParserError(JSON.ParseError(ObjectParserError.NotListType, input, source.lineNum, source.charNum, source.offset), "OP-6"));
 			}
 			if (source.type == JSONType.obj) {
@@ -280,11 +281,11 @@ namespace SOLBENIX.JSON
 			Dictionary<string, FieldInfo> objFields = obj.GetType()
 				.GetFields (BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy)
 				.ToDictionary(field => {
-						// Unlike SaveValue, no leading underscore is stripped here, so an
-						// underscore-prefixed field saved as "id" is not found when loading.
+						// As in SaveValue, a leading underscore is stripped after the attribute name is
+						// applied, so an underscore-prefixed field saved as "id" is found again.
 						var attr = (JsonNameAttribute)field.GetCustomAttributes(true).SingleOrDefault(attr2 => attr2 is JsonNameAttribute);
-						if (attr != null) return attr.Name;
-						return field.Name;
+						var name = attr != null ? attr.Name : field.Name;
+						return name[0] == '_' ? name.Substring(1) : name;
 					}, field => field);
 
 			foreach (var element in objDictionary) {
