@@ -7,6 +7,7 @@ namespace SOLBENIX {
 		protected override bool collapsed { get { return true; } }
 
 		public Promise<FeedElementModel, Error> PostImage(Texture2D image) {
+			var original = image;
 			// Scales the longer side down to 1024 and keeps the aspect ratio; for example,
 			// 2048x1536 uses factor 0.5 and becomes 1024x768.
 			if (Mathf.Max(image.width, image.height) > 1024) {
@@ -43,6 +44,8 @@ namespace SOLBENIX {
 				var photoPostData = new PhotoPostData{
 					imageData = Convert.ToBase64String(image.EncodeToJPG()),
 				};
+				// A copy resized above is ours, so it is released once encoded.
+				if (image != original) UnityEngine.Object.Destroy(image);
 
 				// The photo must be uploaded first, because the feed element refers to it by the
 				// id the upload returns.

@@ -37,7 +37,7 @@ namespace SOLBENIX {
                 // has a body.
                 if (response.status < 200 || response.status >= 300) {
                     promise.Reject(new Error(
-                        "URL " + url + " failed to load: " + response.url,
+                        "URL " + url + " failed to load with status code " + response.status,
                         "ML-2"
                     ));
                     return;

@@ -63,9 +63,9 @@ namespace SOLBENIX
             // Eventually (on textures and meshes) resolve it
             o.accept = () => {
                 // Every completion calls this, and only the last one passes. objDesc.skeleton is
-                // only ever set by a successful skeleton load, so an object with no skeleton def
-                // never reaches Accept here.
-                if (o.failed || o.objDesc.skeleton == null || o.meshDoneCount != o.meshCount || o.textureDoneCount != o.textureCount) {
+                // only ever set by a successful skeleton load, so it is awaited only when the def
+                // names a skeleton.
+                if (o.failed || (o.def.skeleton != null && o.objDesc.skeleton == null) || o.meshDoneCount != o.meshCount || o.textureDoneCount != o.textureCount) {
                     return;
                 }
                 o.promise.Accept(o.objDesc);

@@ -190,6 +190,10 @@ namespace SOLBENIX.Tests
       // A child on a bone that the root lacks is left out.
       var asset = TestHost.Await(AssetLoader.Load(AssetData.PutProduct("tail", p => p.objects[0].parentBone = "Tail"), null, MaterialType.Lit, AssetData.MaximumOnly));
       Assert.Null(asset.skeletons[0].bones.Select(b => Child(b, "attachment")).FirstOrDefault(a => a != null));
+
+      // An object with no skeleton, here with a texture alone, loads with no bones.
+      var plain = TestHost.Await(AssetLoader.Load(AssetData.PutProduct("plain", p => { p.objects.RemoveAt(1); p.objects[0].skeleton = null; p.objects[0].meshGroups = null; }), null, MaterialType.Lit, AssetData.MaximumOnly));
+      Assert.Empty(plain.skeletons[0].bones);
     }
 
     [Fact]
