@@ -23,8 +23,8 @@ namespace SOLBENIX
 		public Promise<AssetInfo, Error> NonStaticLoad(Uri url, GameObject root, MaterialType matType = MaterialType.Lit, List<LodSetting> lodSettings = null)
 		{
 			Promise<AssetInfo, Error> promise = new Promise<AssetInfo, Error>();
-			// Every request adds filter=actions=none to the absolute url, and the object loader
-			// receives that same full url.
+			// Every request adds filter=actions=none, escaped as filter=actions%3Dnone, to the
+			// absolute url, and the object loader receives that same full url.
 			var fullUrl = HttpUtil.AddQueryParameter(new Uri(baseUrl, url), "filter", "actions=none");
 			var asset = new AssetInfo();
 

@@ -59,12 +59,13 @@ namespace SOLBENIX
 
     private static HandleCookieValue expiresHandler = (name, value, cookie) =>
     {
-      // Substring(5) drops a leading weekday such as "Thu, " before parsing; the format expects a
-      // two-digit-capable year with a literal UTC suffix.
-      System.DateTime dt = System.DateTime.ParseExact(value.Substring(5), "d-MMM-y HH:mm:ss 'UTC'", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal);
-      // A two-digit year like 38 may parse as 1938, so years before 2000 are shifted forward a
-      // century to 2038.
-      if (dt.Year < 2000)
+      // Substring(5) drops a leading weekday such as "Thu, " before parsing; the first format
+      // expects a two-digit-capable year with a literal UTC suffix, the others are the common
+      // GMT forms with a four-digit year.
+      System.DateTime dt = System.DateTime.ParseExact(value.Substring(5), new[] { "d-MMM-y HH:mm:ss 'UTC'", "d-MMM-yyyy HH:mm:ss 'GMT'", "d MMM yyyy HH:mm:ss 'GMT'" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal);
+      // A two-digit year like 38 may parse as 1938, so years before 1970 are shifted forward a
+      // century to 2038; 1970 itself, the usual date for deleting a cookie, stays in the past.
+      if (dt.Year < 1970)
       {
         dt = dt.AddYears(100);
       }
@@ -91,9 +92,10 @@ namespace SOLBENIX
 
     private void ParseCookies(List<string> cookies, string strHost)
     {
-      // Any key that is not a known attribute is taken as the cookie's own name and value; a later
-      // unknown pair overwrites an earlier one.
+      // The first key that is not a known attribute is taken as the cookie's own name and value;
+      // later unknown attributes, such as SameSite, are ignored.
       HandleCookieValue defaultValueHandler = (name, value, cookie) => {
+        if (cookie.Name.Length > 0) return;
         cookie.Name = name;
         cookie.Value = value;
       };

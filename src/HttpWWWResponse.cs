@@ -57,8 +57,8 @@ namespace SOLBENIX
       string httpStatusLine;
       if (www.responseHeaders.TryGetValue("STATUS", out httpStatusLine))
       {
-        // Only an HTTP/1.1 status line is recognised, so other versions leave the default status.
-        System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"HTTP/1.1 (\d\d\d) .+");
+        // A status line of any HTTP version is recognised, with or without a reason phrase.
+        System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"HTTP/[\d.]+ (\d\d\d)");
         var m = r.Match(httpStatusLine);
         if (m.Success)
         {

@@ -23,9 +23,10 @@ namespace SOLBENIX.Tests
     public void AProductIsBuiltIntoAHierarchy()
     {
       TestHost.Reset();
-      var asset = TestHost.Await(AssetLoader.Load(AssetData.PutProduct("product"), null, MaterialType.Lit, AssetData.MaximumOnly));
+      var url = new Uri(AssetData.PutProduct("product") + "?tag=a%26b#top", UriKind.Relative);
+      var asset = TestHost.Await(AssetLoader.Load(url, null, MaterialType.Lit, AssetData.MaximumOnly));
 
-      Assert.Equal(new[] { "/asset-server.example/t/product.json?filter=actions=none" }, Requests("product.json"));
+      Assert.Equal(new[] { "/asset-server.example/t/product.json?tag=a%26b&filter=actions%3Dnone" }, Requests("product.json"));
       var skeleton = asset.skeletons[0];
       var root = skeleton.root.parent.gameObject;
       Assert.Equal("asset", root.name);
@@ -242,8 +243,8 @@ namespace SOLBENIX.Tests
       var outfit = TestHost.Await(cache.Get<OutfitModel, OutfitInfo>(rest("/outfits/1")));
       TestHost.Await(new GameObject("outfit").AddComponent<LocalAssetLoader>().Load(outfit, AssetData.MaximumOnly));
 
-      Assert.Equal(new[] { "/asset-server.example/t/current.json?filter=actions=none", "/asset-server.example/t/profile.json?filter=actions=none",
-        "/asset-server.example/t/look.json", "/asset-server.example/t/outfit.json?filter=actions=none" },
+      Assert.Equal(new[] { "/asset-server.example/t/current.json?filter=actions%3Dnone", "/asset-server.example/t/profile.json?filter=actions%3Dnone",
+        "/asset-server.example/t/look.json", "/asset-server.example/t/outfit.json?filter=actions%3Dnone" },
         Requests("/asset-server.example/t/").Where(u => !u.Contains("/t/body") && !u.Contains("/t/hat") && !u.Contains("tex.jpg")));
     }
   }

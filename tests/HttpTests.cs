@@ -24,6 +24,9 @@ namespace SOLBENIX.Tests
       TestHost.Put(Host + "/target.json", "{\"here\": true}");
       TestHost.Put(Host + "/post-see-other", (byte[])null, "303 See Other\nLocation: " + Host + "/target.json");
       TestHost.Put(Host + "/post-temporary", (byte[])null, "307 Temporary Redirect\nLocation: " + Host + "/items");
+      TestHost.Put(Host + "/relative", (byte[])null, "302 Found\nLocation: /target.json");
+      TestHost.Put(Host + "/loop", (byte[])null, "302 Found\nLocation: " + Host + "/loop");
+      TestHost.Put(Host + "/elsewhere", (byte[])null, "307 Temporary Redirect\nLocation: https://other.example/items");
       var http = ServiceProvider.Get().http;
 
       Assert.Equal("{\"here\": true}", TestHost.Await(http.Get(new Uri(Host + "/moved"))).bodyText);
@@ -36,20 +39,32 @@ namespace SOLBENIX.Tests
         "GET /asset-server.example/moved", "GET /asset-server.example/target.json",
         "POST /asset-server.example/post-see-other", "GET /asset-server.example/target.json",
         "POST /asset-server.example/post-temporary", "POST /asset-server.example/items" }, Log());
+
+      Assert.Equal("{\"here\": true}", TestHost.Await(http.Get(new Uri(Host + "/relative"))).bodyText);
+      // A loop ends after twenty redirects with the last answer.
+      Assert.Equal(302u, TestHost.Await(http.Get(new Uri(Host + "/loop"))).status);
+      Assert.Equal(21, Log().Count(line => line.EndsWith("/loop")));
+      // The sauce goes to the host it was given for, and not on to another.
+      var sauce = new Dictionary<string, string> { { "X-solbenix-sauce", "s3cret" } };
+      TestHost.Await(http.Post(new Uri(Host + "/elsewhere"), Encoding.UTF8.GetBytes("{}"), sauce));
+      Assert.Equal(new[] { "s3cret", null }, TestHost.Server.requests.TakeLast(2).Select(r => r.sauce));
     }
 
     [Fact]
     public void CookiesAreSentBackToTheirHost()
     {
       TestHost.Reset(RuntimePlatform.WindowsPlayer);
-      TestHost.Put(Host + "/session", "{}", "200 OK\nSet-Cookie: session=abc; path=/\nSet-Cookie: theme=dark; path=/\nSet-Cookie: token=YWJj==; path=/");
-      TestHost.Put(Host + "/next.json", "{}");
+      TestHost.Put(Host + "/session", "{}", "200 OK\nSet-Cookie: session=abc; path=/; SameSite=Lax\nSet-Cookie: theme=dark; path=/\nSet-Cookie: token=YWJj==; path=/\n" +
+        "Set-Cookie: lang=en; expires=Wed, 21 Oct 2037 07:28:00 GMT; path=/");
+      TestHost.Put(Host + "/next.json", "{}", "200 OK\nSet-Cookie: theme=; expires=Thu, 01-Jan-70 00:00:00 UTC; path=/");
       var http = ServiceProvider.Get().http;
 
       TestHost.Await(http.Get(new Uri(Host + "/session")));
       TestHost.Await(http.Get(new Uri(Host + "/next.json")));
-
-      Assert.Equal("session=abc; theme=dark; token=YWJj==", TestHost.Server.requests.Last().cookie);
+      Assert.Equal("session=abc; theme=dark; token=YWJj==; lang=en", TestHost.Server.requests.Last().cookie);
+      // A date in the past deletes the cookie.
+      TestHost.Await(http.Get(new Uri(Host + "/next.json")));
+      Assert.Equal("session=abc; token=YWJj==; lang=en", TestHost.Server.requests.Last().cookie);
     }
 
     [Fact]
@@ -101,6 +116,8 @@ namespace SOLBENIX.Tests
       Assert.Equal(410u, gone.status);
       Assert.Equal("410 Gone", gone.error);
       Assert.Equal(new List<string> { "one", "two" }, gone.headers["x-note"]);
+      www.responseHeaders["STATUS"] = "HTTP/1.0 404";
+      Assert.Equal(404u, new HttpWWWResponse(www).status);
 
       TestHost.Server.received = request => false;
       www = new WWW(Host + "/gone.json", null, new Dictionary<string, string>());
