@@ -74,7 +74,7 @@ namespace SOLBENIX
     private static Dictionary<string, string> HeadersFor(System.Uri from, System.Uri to, Dictionary<string, string> headers)
     {
       if (from.Host == to.Host) return headers;
-      return headers.Where(h => !credentialHeaders.Contains(h.Key.ToLower())).ToDictionary(h => h.Key, h => h.Value);
+      return headers.Where(h => !credentialHeaders.Contains(h.Key.ToLowerInvariant())).ToDictionary(h => h.Key, h => h.Value);
     }
   }
 }
