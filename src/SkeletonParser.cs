@@ -30,12 +30,12 @@ namespace SOLBENIX
             bool haveRequiredBones = true;
             // Unity human bone name to skeleton bone name, used to look up the names of required
             // bones.
-            var boneMap = GetReverseBoneMap();
+            var reverseBoneMap = GetReverseBoneMap();
             for (int i = 0; i < HumanTrait.BoneCount; i++) {
                 if (HumanTrait.RequiredBone(i)) {
                     // Throws KeyNotFoundException if a required Unity bone has no entry in the
                     // bone map.
-                    var requiredName = boneMap[HumanTrait.BoneName[i]];
+                    var requiredName = reverseBoneMap[HumanTrait.BoneName[i]];
                     if (def.bones.Find(boneDef => boneDef.name == requiredName) == null) {
                         haveRequiredBones = false;
                         break;
@@ -46,7 +46,7 @@ namespace SOLBENIX
             // Create bones
             Dictionary<string, Transform> transforms = new Dictionary<string, Transform>();
             Dictionary<string, int> boneOrder = new Dictionary<string, int>();
-            var reverseBoneMap = GetBoneMap();
+            var boneMap = GetBoneMap();
 
             var jsonBones = def.bones;
             var bones = new Transform[jsonBones.Count];
@@ -92,7 +92,7 @@ namespace SOLBENIX
 
                 if (haveRequiredBones) {
                     string humanName;
-                    if (reverseBoneMap.TryGetValue(jsonBone.name, out humanName)) {
+                    if (boneMap.TryGetValue(jsonBone.name, out humanName)) {
                         HumanBone humanBone = new HumanBone();
                         humanBone.boneName = jsonBone.name;
                         humanBone.humanName = humanName;
