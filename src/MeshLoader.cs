@@ -149,7 +149,7 @@ namespace SOLBENIX
         /// </summary>
         private static Dictionary<LodLevel, string> LodLookup = new Dictionary<LodLevel, string>
         {
-            { LodLevel.Low, AssetVersion},
+            { LodLevel.Low, "10"},
             { LodLevel.Medium, "50"},
             { LodLevel.Maximum, "100"},
         };

@@ -108,7 +108,7 @@ public class TextureAnimatorComponent : MonoBehaviour {
   
     foreach (TextureAnimator animator in animators) {
       // Stage main drives _MainTex and detail drives the texture the detail stage was set as.
-      string key = (int)animator.stage == 0 ? "_MainTex" : animator.detailTextureName;
+      string key = animator.stage == TextureAnimatorStage.main ? "_MainTex" : animator.detailTextureName;
       
       if (animator.type == TextureAnimatorType.scrolling) {
         // Real time since startup ignores Time.timeScale, and the offset advances in whole steps,
