@@ -230,7 +230,7 @@ namespace SOLBENIX
                     }
 
                     var influenceMap = meshDef.influenceMap;
-                    int bintra = influenceMap.Length;
+                    int influenceCount = influenceMap.Length;
                     foreach (int bidx in influenceMap)
                     {
                         if ((bidx < 0) || (bidx >= scaler.boneCount))
@@ -283,10 +283,10 @@ namespace SOLBENIX
                         byte bintra2 = dataBytes[vi + boneIndicesOffset + 2];
                         byte bintra3 = dataBytes[vi + boneIndicesOffset + 3];
 
-                        if ((bintra0 >= bintra) ||
-                            (bintra1 >= bintra) ||
-                            (bintra2 >= bintra) ||
-                            (bintra3 >= bintra))
+                        if ((bintra0 >= influenceCount) ||
+                            (bintra1 >= influenceCount) ||
+                            (bintra2 >= influenceCount) ||
+                            (bintra3 >= influenceCount))
                         {
                             return Result<Pair<Mesh, string>, Error>.Err(new Error("Bone index out of remapping range", "BMP-15"));
                         }
@@ -368,12 +368,12 @@ namespace SOLBENIX
         private static float DecodeSNormByte(byte b)
         {
             byte bClamped = Math.Min((byte)(254), b);
-            return ((float)(bClamped) - 127.0f) / 127.0f;
+            return (bClamped - 127.0f) / 127.0f;
         }
 
         private static float DecodeUNormShort(UInt16 i)
         {
-            return ((float)i) / 65535.0f;
+            return i / 65535.0f;
         }
 
     }
@@ -410,7 +410,7 @@ namespace SOLBENIX
                 Vector3 parentScale;
                 if (boneScales.TryGetValue(bone.name, out parentScale) == false)
                 {
-                    parentScale = Vector4.one;
+                    parentScale = Vector3.one;
                 }
                 if (bone.parent != null)
                 {

@@ -54,7 +54,7 @@ namespace SOLBENIX {
       PostRequest(url, data).Then(
         (result) => {
           var model = new ModelT();
-          return (Promise<RestEndpoint<InfoT>, Error>)model.Init(result.a, result.b);
+          return model.Init(result.a, result.b);
         }
       ).Then((model) => {
         modelCache[model.id] = new WeakReference(model);
@@ -88,7 +88,7 @@ namespace SOLBENIX {
         if (response.status == 200 || response.status == 201 || response.status == 204) {
           return Result<string, Error>.Ok(response.bodyText);
         } else {
-          return ObjectParser.Load<RestError>(response.bodyText).Match(_ => Result<string, Error>.Err(new Error("REST URL " + url + " failed to load with status code " + response.status + ": " + _.message, "RC-1")), _ => Result<string, Error>.Err(new Error("REST URL " + url + " failed to load with status code " + response.status + ": " + _, "RC-2")));
+          return ObjectParser.Load<RestError>(response.bodyText).Match(restError => Result<string, Error>.Err(new Error("REST URL " + url + " failed to load with status code " + response.status + ": " + restError.message, "RC-1")), parseError => Result<string, Error>.Err(new Error("REST URL " + url + " failed to load with status code " + response.status + ": " + parseError, "RC-2")));
         }
       }).Then((bodyText) => JSON.JSON.Parse(bodyText)).Then((envelopeVal) => envelopeVal.GetObj())
       .Then<Pair<Uri, JSONVal>>((envelope) => envelope.Get("id").MakePromise().Then((idVal) => idVal.GetString()).Then((id) => { responseUrl = new Uri(id); }).Then((Unit a) => envelope.Get("denormalized")).Then((denormalizedVal) => denormalizedVal.GetObj()).Then((denormalized) => {

@@ -64,7 +64,7 @@ namespace SOLBENIX {
       return GetRelation<CollectionT, CollectionInfo<ModelT>>("next").Then((CollectionT pageModel) => {
         // New items are appended after the existing ones, so indices already handed out stay
         // valid.
-        info.items.AddRange(pageModel.info.items as IEnumerable<Promise<ModelT, Error>>);
+        info.items.AddRange(pageModel.info.items);
         pageModel.info.items.ForEach(itemPromise => itemPromise.Then(item => this.AddEvent(item)));
         // The "next" link moves to the following page; when it is absent, paging has ended and
         // another call fails because the relation is missing.

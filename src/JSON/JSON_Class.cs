@@ -695,7 +695,7 @@ namespace SOLBENIX.JSON
         public static string NotListType = "ObjectParser: Variable isn't of a list or array type.";
         public static string NullValueType = "ObjectParser: Can't assign null to a value type.";
 
-        public ObjectParserError(string mesage, string code) : base(mesage, code) { }
+        public ObjectParserError(string message, string code) : base(message, code) { }
 }
 
     /// <summary>
