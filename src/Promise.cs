@@ -36,11 +36,11 @@ namespace SOLBENIX
         {
         }
 
-        public Promise(Result<AcceptT, RejectT> _value) : this()
+        public Promise(Result<AcceptT, RejectT> result) : this()
         {
             // Resolve is used instead of setting the fields directly, so this follows the same
             // first-settle-wins path as every other settling call.
-            Resolve(_value);
+            Resolve(result);
         }
 
         /// <summary>

@@ -253,13 +253,13 @@ namespace SOLBENIX.JSON
 			return Result<object,Error>.Ok(list);
 		}
 		
-		private static Result<object, Error> LoadDictionary(Type listType, Dictionary<string, JSONVal> source, string input)
+		private static Result<object, Error> LoadDictionary(Type dictionaryType, Dictionary<string, JSONVal> source, string input)
 		{
 			// Assumes a two-argument generic dictionary type; string keys are passed to Add
 			// unconverted.
-			var elementType = listType.GetGenericArguments()[1];
-			var dict = Activator.CreateInstance(listType);
-			var addMethod = listType.GetMethod("Add");
+			var elementType = dictionaryType.GetGenericArguments()[1];
+			var dict = Activator.CreateInstance(dictionaryType);
+			var addMethod = dictionaryType.GetMethod("Add");
 			foreach (var element in source) {
 				var result = LoadValue(elementType, element.Value, input);
 				if (result.IsErr()) return result;
@@ -273,10 +273,9 @@ namespace SOLBENIX.JSON
 		private static Result<object, Error> LoadObject(Type fieldType, JSONVal source, string input)
 		{
 			var objDictionary = (Dictionary<string, JSONVal>)source.val;
-			var objType = fieldType;
 			
 			// The target type needs a public parameterless constructor.
-			var obj = Activator.CreateInstance(objType);
+			var obj = Activator.CreateInstance(fieldType);
 			
 			Dictionary<string, FieldInfo> objFields = obj.GetType()
 				.GetFields (BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy)
