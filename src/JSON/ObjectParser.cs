@@ -122,23 +122,30 @@ namespace SOLBENIX.JSON
 			var fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy);
 			var properties = new Dictionary<string, JSONVal>();
 			foreach (var field in fields) {
-				var name = field.Name;
-				// SingleOrDefault throws if a field has more than one JsonNameAttribute.
-				var attr = (JsonNameAttribute)field.GetCustomAttributes(true).SingleOrDefault(attr2 => attr2 is JsonNameAttribute);
-				if (attr != null) name = attr.Name;
-
-				// A leading underscore is removed after the attribute name is applied, so "_id" is
-				// written as "id"; an empty name would throw on name[0].
-				if (name[0] == '_') {
-					name = name.Substring(1);
-				}
-
 				// Public fields whose names differ only by the leading underscore map to the same
 				// key, and the later one overwrites the earlier.
-				properties[name] = SaveValue(field.GetValue(obj));
+				properties[JsonFieldName(field)] = SaveValue(field.GetValue(obj));
 			}
 			
 			return new JSONVal(properties);
+		}
+
+		/// <summary>
+		/// The key a field is saved and loaded under, so LoadObject finds what SaveValue wrote.
+		/// </summary>
+		static string JsonFieldName(FieldInfo field)
+		{
+			var name = field.Name;
+			// SingleOrDefault throws if a field has more than one JsonNameAttribute.
+			var attr = (JsonNameAttribute)field.GetCustomAttributes(true).SingleOrDefault(attr2 => attr2 is JsonNameAttribute);
+			if (attr != null) name = attr.Name;
+
+			// A leading underscore is removed after the attribute name is applied, so "_id" is
+			// written as "id"; an empty name would throw on name[0].
+			if (name[0] == '_') {
+				name = name.Substring(1);
+			}
+			return name;
 		}
 		
 		private static Result<object, Error> LoadValue(Type type, JSONVal source, string input)
@@ -279,13 +286,7 @@ namespace SOLBENIX.JSON
 			
 			Dictionary<string, FieldInfo> objFields = obj.GetType()
 				.GetFields (BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy)
-				.ToDictionary(field => {
-						// As in SaveValue, a leading underscore is stripped after the attribute name is
-						// applied, so an underscore-prefixed field saved as "id" is found again.
-						var attr = (JsonNameAttribute)field.GetCustomAttributes(true).SingleOrDefault(attr2 => attr2 is JsonNameAttribute);
-						var name = attr != null ? attr.Name : field.Name;
-						return name[0] == '_' ? name.Substring(1) : name;
-					}, field => field);
+				.ToDictionary(field => JsonFieldName(field), field => field);
 
 			foreach (var element in objDictionary) {
 				FieldInfo field;
